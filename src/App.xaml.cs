@@ -46,7 +46,7 @@ namespace NewLauncherBRINOLIO
 
             if (e.Args.Length > 0 && e.Args[0] == "--preview")
             {
-                var preview = new MainWindow(isPreviewMode: true);
+                var preview = new MainWindow(previewMode: true);
                 // Without a second argument the preview uses "original".
                 preview.ConfigurePreview(
                     e.Args.Length > 1 ? e.Args[1] : "original",

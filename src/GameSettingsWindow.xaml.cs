@@ -347,8 +347,8 @@ public partial class GameSettingsWindow : Window
         CmbBackgroundFps.ItemsSource = options;
         // Keeps the wanted rate if it is offered, otherwise picks the highest offered rate at or
         // below both the wanted and foreground rates. If the rates were 10, 20, 30 with foreground
-        // 25 and wanted 30, this gives 20. Last throws if no offered rate is that low.
-        CmbBackgroundFps.SelectedItem = options.Contains(wanted) ? wanted : options.Last(r => r <= Math.Min(wanted, foreground));
+        // 25 and wanted 30, this gives 20. If no offered rate is that low, the lowest offered rate.
+        CmbBackgroundFps.SelectedItem = options.Contains(wanted) ? wanted : options.LastOrDefault(r => r <= Math.Min(wanted, foreground), options[0]);
     }
 
     private void CmbForegroundFps_OnSelectionChanged(object sender, SelectionChangedEventArgs e)
