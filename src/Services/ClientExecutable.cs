@@ -27,7 +27,7 @@ public static class ClientExecutable
         var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(start));
         for (var folder = new DirectoryInfo(root); folder is not null; folder = folder.Parent)
         {
-            if (Resolve(folder.FullName) is not null) return Path.TrimEndingDirectorySeparator(folder.FullName);
+            if (Resolve(folder.FullName) is not null) return folder.FullName;
         }
 
         return root;

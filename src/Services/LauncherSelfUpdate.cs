@@ -25,7 +25,7 @@ public static class LauncherSelfUpdate
     public static bool IsCurrent(LauncherManifestFile file)
     {
         using var stream = File.OpenRead(LauncherPath);
-        return Convert.ToHexString(SHA256.HashData(stream)).Equals(file.Sha256, StringComparison.OrdinalIgnoreCase);
+        return LauncherService.IsSha256(Convert.ToHexString(SHA256.HashData(stream)), file);
     }
 
     /// <summary>Puts the staged build in place and starts it; the caller then shuts down.</summary>

@@ -170,6 +170,6 @@ public sealed class LauncherService
         return Convert.ToHexString(await SHA256.HashDataAsync(stream, ct).ConfigureAwait(false));
     }
 
-    private static bool IsSha256(string hex, LauncherManifestFile file) =>
+    internal static bool IsSha256(string hex, LauncherManifestFile file) =>
         hex.Equals(file.Sha256, StringComparison.OrdinalIgnoreCase);
 }
