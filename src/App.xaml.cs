@@ -18,8 +18,10 @@ namespace NewLauncherBRINOLIO
             {
                 LogStartupError("DispatcherUnhandledException", args.Exception);
                 // Marking the exception handled keeps the launcher running after a UI-thread
-                // error; otherwise WPF ends the process.
+                // error; otherwise WPF ends the process. With no window shown (an error while the
+                // first one opens), nothing could ever close it, so the launcher shuts down.
                 args.Handled = true;
+                if (this.MainWindow?.IsVisible != true) Shutdown(1);
             };
 
             if (e.Args.Length > 0 && e.Args[0] == "--export-templates")

@@ -407,7 +407,18 @@ public partial class MainWindow : Window
             }
             if (_launcherDiff is not null)
             {
-                await ApplyLauncherUpdateAsync(_cts.Token);
+                try
+                {
+                    await ApplyLauncherUpdateAsync(_cts.Token);
+                }
+                // This update is optional: while no game file is left pending, a failed download
+                // keeps the verified client playable.
+                catch (Exception ex) when (ex is not OperationCanceledException
+                    and not ManifestVerificationException && _diffs.Count == 0)
+                {
+                    AppendLog("ERROR during launcher update: " + ex.Message);
+                    UpdateProgressUi("Launcher update failed.", _progressValue, "UPDATE ERROR", string.Empty);
+                }
             }
         }
         catch (OperationCanceledException)

@@ -72,6 +72,7 @@ public sealed class ServerDirectory
     /// the selected one included.
     ///
     /// Servers whose host cannot be resolved are left out of the file.
+    /// A cancellation leaves the file as it was.
     /// Returns the resolved address of the selected server.
     /// </summary>
     public static async Task<IPAddress> InitializeAsync(
@@ -115,7 +116,7 @@ public sealed class ServerDirectory
             {
                 entries.Add((entry, await ResolveAsync(entry.Host, ct)));
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 log?.Invoke($"Leaving {entry.Name} out of Door.DAT: {entry.Host} could not be resolved ({ex.Message}).");
             }

@@ -50,6 +50,13 @@ public sealed class ServerDirectoryTests : IDisposable
             Assert.Equal(IPAddress.Loopback, address);
             Assert.Equal([$"1 Local 127.0.0.1 {chosen.Port} 1", "2 Named 127.0.0.1 9 4"],
                 ServerDirectory.Load(_root).Select(s => $"{s.Id} {s.Name} {s.Host} {s.Port} {s.Population}"));
+
+            // Cancelled while the other hosts resolve: Door.DAT keeps every server it had.
+            var written = File.ReadAllText(DoorDat.ResolvePath(_root));
+            using var cts = new CancellationTokenSource();
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => ServerDirectory.InitializeAsync(
+                chosen, [chosen, gone, named], _root, TimeSpan.FromSeconds(10), cts.Token, _ => cts.Cancel()));
+            Assert.Equal(written, File.ReadAllText(DoorDat.ResolvePath(_root)));
         }
         finally
         {
