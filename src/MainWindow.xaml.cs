@@ -21,7 +21,6 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using NewLauncherBRINOLIO.Models;
 using NewLauncherBRINOLIO.Services;
-using NLauncher = NewLauncherBRINOLIO.Services.LauncherService;
 using Application = System.Windows.Application;
 using MessageBox = System.Windows.MessageBox;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
@@ -301,7 +300,7 @@ public partial class MainWindow : Window
         return results;
     }
 
-    private readonly NLauncher _launcherService;
+    private readonly LauncherService _launcherService;
     private LauncherManifest? _manifest;
     private List<FileDiffEntry> _diffs = new();
     private CancellationTokenSource? _cts;
@@ -341,7 +340,7 @@ public partial class MainWindow : Window
         // One client is shared by all service calls, and this timeout applies to each request.
         var client = new HttpClient { Timeout = TimeSpan.FromMinutes(15) };
         client.DefaultRequestHeaders.UserAgent.ParseAdd("TELTEVEL/1.2.0");
-        _launcherService = new NLauncher(client);
+        _launcherService = new LauncherService(client);
         LoadDefaults();
         LoadImages();
         InitializeRealmTheme();
