@@ -31,12 +31,12 @@ public partial class GameSettingsWindow : Window
     {
         InitializeComponent();
         // All tabs of the old client, restored when an old folder is chosen after a 1.4 one.
-        foreach (var item in GameSettingsTabs.Items)
+        foreach (TabItem item in GameSettingsTabs.Items)
         {
             // Capture every original tab here, before LoadFrom runs, because BuildNewTabs
             // overwrites the Header and Content of these same TabItems and nothing else keeps the
             // old layout.
-            _oldTabs.Add((((TabItem)item).Header, ((TabItem)item).Content));
+            _oldTabs.Add((item.Header, item.Content));
         }
 
         _defaultNote = TxtNote.Text;
