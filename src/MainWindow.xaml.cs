@@ -123,10 +123,9 @@ public partial class MainWindow : Window
         // Any image that fails to load falls back to far.png.
         ImgHeroWorld.Source = LoadImageSource($"Assets/Realm/{(_themeKey == "original" ? "far" : _themeKey)}.png") ?? LoadImageSource("Assets/Realm/far.png");
         ImgTempleLeft.Visibility = ImgTempleRight.Visibility = _themeKey == "original" ? Visibility.Visible : Visibility.Collapsed;
-        // Cleared first so switching themes does not stack decorations. The 820 by 380 size
-        // matches the SeasonDecoration canvas.
+        // Cleared first so switching themes does not stack decorations.
         SeasonDecoration.Children.Clear();
-        LauncherTemplateExporter.AddSeasonDecoration(SeasonDecoration, _themeKey, 820, 380);
+        LauncherTemplateExporter.AddSeasonDecoration(SeasonDecoration, _themeKey, SeasonDecoration.Width, SeasonDecoration.Height);
         RefreshSlotButtons();
         // Restarts animation because the decoration children were just replaced.
         UpdateRealmMotion();
