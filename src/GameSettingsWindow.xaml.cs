@@ -404,9 +404,9 @@ public partial class GameSettingsWindow : Window
             _settings.RaytraceQuality = CmbQuality.SelectedIndex;
         }
 
-        if (CmbRange.SelectedItem is int rango)
+        if (CmbRange.SelectedItem is int range)
         {
-            _settings.RaytraceRange = rango;
+            _settings.RaytraceRange = range;
         }
     }
 
